@@ -744,7 +744,7 @@ namespace evtaTix.QMSL_NET
             Thread.Sleep(2000);
 
             ////Step5:Synch with QPST and read the QCN
-            bool bResult = QLIB_DownloadQcnFile_V2(this.phoneHandle, Encoding.Default.GetBytes(sQcnFile), Encoding.Default.GetBytes("000000"));
+            bool bResult = QLIB_DownloadQcnFile_V2(this.phoneHandle, Encoding.Default.GetBytes(sQcnFile + "\0"), Encoding.Default.GetBytes("000000"));
 
             ////Step6:Disconnect server
             this.DisConnectServer();
@@ -808,7 +808,7 @@ namespace evtaTix.QMSL_NET
 
                 // The last argument is bAllowEsnMismatch, set to true, so the file may be restored
                 // onto a phone other than the one it came from.
-                bResult = QLIB_UploadQcnFile_V2(this.phoneHandle, Encoding.Default.GetBytes(sQcnFile), Encoding.Default.GetBytes("000000"), true);
+                bResult = QLIB_UploadQcnFile_V2(this.phoneHandle, Encoding.Default.GetBytes(sQcnFile + "\0"), Encoding.Default.GetBytes("000000"), true);
 
                 ////Step6:Disconnect server
                 this.DisConnectServer();
@@ -872,7 +872,7 @@ namespace evtaTix.QMSL_NET
             }
             Thread.Sleep(2000);
 
-            bResult = QLIB_DownloadCEFS_File(this.phoneHandle, Encoding.Default.GetBytes(sEFSFile));
+            bResult = QLIB_DownloadCEFS_File(this.phoneHandle, Encoding.Default.GetBytes(sEFSFile + "\0"));
 
             ////Step6:Disconnect server
             this.DisConnectServer();
@@ -909,9 +909,16 @@ namespace evtaTix.QMSL_NET
             return true;
         }
 
+        /// <summary>
+        /// Restore an EFS backup onto the connected phone
+        /// </summary>
         public bool RestoreEFS(string sEFSFile)
         {
-            return true;
+            ////Check the file is an .mbn file that BackupEFS would have accepted.
+            if (-1 == sEFSFile.IndexOf(".mbn") || !File.Exists(sEFSFile) || new FileInfo(sEFSFile).Length < 100000)
+                return false;
+
+            return QLIB_UploadCEFS_File(this.phoneHandle, Encoding.Default.GetBytes(sEFSFile + "\0"), null);
         }
 
         #endregion
