@@ -438,6 +438,13 @@ static struct conn *nv_conn(void *h, int *rc)
     return h;
 }
 
+static struct phone *nv_phone(void *h, int *rc)
+{
+    struct phone *p = answering(h);
+    *rc = p ? NV_RESULT_SUCCESS : NV_RESULT_NOT_CONNECTED;
+    return p;
+}
+
 static xmlNode *load_xml(const char *name, const char *rootName, xmlDoc **doc, int *rc)
 {
     char path[PATH_MAX];
@@ -535,14 +542,12 @@ unsigned char QLIB_NV_LoadReadFilter(void *h, const char *path, int *rc)
 /* Takes the active items of subscription 0 that are both defined and in the filter. */
 unsigned char QLIB_NV_LoadNVsFromMobile(void *h, int *count, int *rc)
 {
-    struct conn *c = nv_conn(h, rc);
-    struct phone *p = answering(h);
+    struct conn *c = h;
+    struct phone *p = nv_phone(h, rc);
     int id;
     *count = 0;
-    if (!p) {
-        *rc = NV_RESULT_NOT_CONNECTED;
+    if (!p)
         return 0;
-    }
     for (id = 0; id < NV_COUNT; id++) {
         c->loaded[id] = c->defined[id] && c->filter[id] && p->nv.active[0][id];
         if (c->loaded[id]) {
@@ -618,13 +623,11 @@ unsigned char QLIB_NV_LoadNVsFromSource(void *h, const char *path, int *count, i
 
 unsigned char QLIB_NV_WriteNVsToMobile(void *h, int *rc)
 {
-    struct conn *c = nv_conn(h, rc);
-    struct phone *p = answering(h);
+    struct conn *c = h;
+    struct phone *p = nv_phone(h, rc);
     int id;
-    if (!p) {
-        *rc = NV_RESULT_NOT_CONNECTED;
+    if (!p)
         return 0;
-    }
     for (id = 0; id < NV_COUNT; id++) {
         if (c->loaded[id]) {
             memcpy(p->nv.data[0][id], c->values[id], NV_SIZE);
