@@ -46,6 +46,16 @@ public class QCPhoneTests : IDisposable
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
     }
 
+    /// <summary>
+    /// A Windows path in the test's folder whose length is a multiple of 8. Mono lays such a name's
+    /// bytes right against the next object, so a name handed over without its zero runs on.
+    /// </summary>
+    private string WindowsPath(string name)
+    {
+        string path = folder + "\\" + name;
+        return folder + "\\" + new string('_', (8 - path.Length % 8) % 8) + name;
+    }
+
     private static byte[] Head(byte[] data, int count)
     {
         return data.Take(count).ToArray();
@@ -310,7 +320,7 @@ public class QCPhoneTests : IDisposable
     public void QCNBackupIsRestored()
     {
         QCPhone phone = Connected(17);
-        string qcn = folder + "\\backup.qcn";
+        string qcn = WindowsPath("backup.qcn");
         byte[] read = null;
         phone.NVWriteItem(550, new byte[] { 0x55 });
         Assert.True(phone.BackupQCN(qcn, "COM17"));
@@ -329,7 +339,7 @@ public class QCPhoneTests : IDisposable
     public void EFSImageIsRestored()
     {
         QCPhone phone = Connected(18);
-        string image = folder + "\\efs.mbn";
+        string image = WindowsPath("efs.mbn");
         File.WriteAllBytes(folder + "/a.bin", new byte[] { 1 });
         File.WriteAllBytes(folder + "/b.bin", new byte[] { 2 });
         Assert.True(phone.NVWriteEFSItem(20100, folder + "/a.bin"));
