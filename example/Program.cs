@@ -15,8 +15,9 @@ public static class Program
         phone.NVOperationCallback += (sender, e) => Console.WriteLine("NV: " + e.Message);
 
         ushort[] ports = new ushort[8];
-        phone.GetAvailablePhonesPortList((ushort)ports.Length, ports, 0, new ushort[0]);
-        Console.WriteLine("Ports with a phone: " + string.Join(" ", Array.FindAll(ports, p => p != 0)));
+        ushort found = (ushort)ports.Length;
+        phone.GetAvailablePhonesPortList(ref found, ports, 0, new ushort[0]);
+        Console.WriteLine("Ports with a phone: " + string.Join(" ", new ArraySegment<ushort>(ports, 0, found)));
 
         if (!phone.ConnectServer(port))
             return 1;

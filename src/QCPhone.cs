@@ -449,11 +449,11 @@ namespace evtaTix.QMSL_NET
         /// <param name="respBuff">Get response</param>
         public bool SendSync(Int16 requestSize, byte[] reqBuffer, ref Int16 resSize, byte[] respBuff)
         {
-            // A zero size asks for the default response capacity of 2048 bytes. A nonzero value
-            // passes through unchanged as the capacity, and on return it holds the actual response
-            // length.
+            // A zero size asks for the default response capacity of 2048 bytes, or the length of
+            // respBuff when that is smaller. A nonzero value passes through unchanged as the
+            // capacity, and on return it holds the actual response length.
             if (resSize == 0)
-                resSize = 2048;
+                resSize = (Int16)Math.Min(2048, respBuff.Length);
             
             try
             {
@@ -527,11 +527,12 @@ namespace evtaTix.QMSL_NET
             bool iResult = false;
             for (int i = 0; i < tryTimes; i++)
             {
-                // Each attempt opens a new connection and overwrites phoneHandle. Only the handle
-                // from the final attempt is kept.
+                // Each attempt opens a new connection in phoneHandle. A failed attempt's handle is
+                // released before the next one.
                 iResult =this.ConnectServer(portName);
                 if (iResult)
                     return true;
+                this.DisConnectServer();
 
                 // Waits one second between failed attempts. With tryTimes of zero or less, no
                 // attempt is made and the method returns false.
@@ -594,6 +595,7 @@ namespace evtaTix.QMSL_NET
             {
                 if (ConnectServerWithWait(comPortName, wait_ms))
                     return true;
+                this.DisConnectServer();
 
                 // Waits half a second between attempts, on top of each attempt's own wait_ms.
                 Thread.Sleep(500);
@@ -686,13 +688,12 @@ namespace evtaTix.QMSL_NET
         /// <summary>
         /// Get all available phone ports
         /// </summary>
-        public bool GetAvailablePhonesPortList(ushort iNumPorts, ushort[] pPortList, ushort iNumIgnorePorts, ushort[] pIgnorePortList)
+        public bool GetAvailablePhonesPortList(ref ushort iNumPorts, ushort[] pPortList, ushort iNumIgnorePorts, ushort[] pIgnorePortList)
         {
             try
             {
-                // iNumPorts is passed by reference to the library but is a by-value parameter of
-                // this method, so any count the library writes back stays local and is not
-                // returned to the caller. pPortList must be allocated by the caller.
+                // iNumPorts goes in as the capacity of pPortList and comes back as the number of
+                // ports found. pPortList must be allocated by the caller.
                 byte bResult = QLIB_GetAvailablePhonesPortList(ref iNumPorts, pPortList, iNumIgnorePorts, pIgnorePortList);
                 if (bResult == 0)
                 {
@@ -735,10 +736,9 @@ namespace evtaTix.QMSL_NET
             ////Step3:Select the QPST mode
             this.SetLibraryModeQPST();
             Thread.Sleep(5000);
-            // An early return here leaves the started QPSTServer process running, because the kill
-            // step further down is skipped.
             if (!ConnectServer(strDiagPort))
             {
+                this.KillProcess("QPSTServer");
                 return false;
             }
             Thread.Sleep(2000);
@@ -802,6 +802,7 @@ namespace evtaTix.QMSL_NET
                 Thread.Sleep(5000);
                 if (!ConnectServer(strDiagPort))
                 {
+                    this.KillProcess("QPSTServer");
                     return false;
                 }
                 Thread.Sleep(2000);
@@ -868,6 +869,7 @@ namespace evtaTix.QMSL_NET
             Thread.Sleep(5000);
             if (!ConnectServer(strDiagPort))
             {
+                this.KillProcess("QPSTServer");
                 return false;
             }
             Thread.Sleep(2000);
@@ -1459,29 +1461,45 @@ namespace evtaTix.QMSL_NET
         private bool LoadNVItemsDataBin(string path)
         {
             this.nvBackupTable.Clear();
-            // OpenOrCreate creates a missing file as empty, and the ReadInt32 below then throws
-            // EndOfStreamException instead of returning false.
-            FileStream fs = new FileStream(path, FileMode.OpenOrCreate);
-            BinaryReader reader = new BinaryReader(fs);
-
-            // Reads in the exact order SaveNVItemsDataBin writes. A duplicate id in the file makes
-            // Hashtable.Add throw ArgumentException.
-            int count = reader.ReadInt32();
-            for (int i = 0; i < count; i++)
+            // A missing file or one that ends early returns false, and the stream is closed either
+            // way.
+            FileStream fs = null;
+            try
             {
-                ushort nvId = reader.ReadUInt16();
-                if (reader.ReadBoolean())
+                fs = new FileStream(path, FileMode.Open);
+                BinaryReader reader = new BinaryReader(fs);
+
+                // Reads in the exact order SaveNVItemsDataBin writes. A duplicate id in the file
+                // makes Hashtable.Add throw ArgumentException.
+                int count = reader.ReadInt32();
+                for (int i = 0; i < count; i++)
                 {
-                    int length = reader.ReadInt32();
-                    this.nvBackupTable.Add(nvId, reader.ReadBytes(length));
-                }
-                else
-                {
-                    this.nvBackupTable.Add(nvId, reader.ReadString());
+                    ushort nvId = reader.ReadUInt16();
+                    if (reader.ReadBoolean())
+                    {
+                        int length = reader.ReadInt32();
+                        byte[] data = reader.ReadBytes(length);
+                        if (data.Length < length)
+                            throw new EndOfStreamException();
+                        this.nvBackupTable.Add(nvId, data);
+                    }
+                    else
+                    {
+                        this.nvBackupTable.Add(nvId, reader.ReadString());
+                    }
                 }
             }
+            catch (IOException ee)
+            {
+                this.OnNVOperation(new NVOperationEventArgs(ee.Message));
+                return false;
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Close();
+            }
 
-            fs.Close();
             return true;
         }
 
@@ -1627,16 +1645,17 @@ namespace evtaTix.QMSL_NET
         public bool EFS_SyncWithWait(int SyncTimeout)
         {
             uint sync_timeout = (uint)SyncTimeout;
-            byte pRspBuffer1 = 0;
+            // The path "/" and the zero that ends it.
+            byte[] pRspBuffer1 = new byte[2];
             byte pRspBuffer2 = 0;
-            pRspBuffer1 = (byte)0x2F;
+            pRspBuffer1[0] = (byte)0x2F;
             pRspBuffer2 = 0x04;
 
             UInt16 returnvalue = 0;
 
             try
             {
-                returnvalue = QLIB_EFS2_SyncWithWait(this.phoneHandle, ref pRspBuffer1, sync_timeout, ref pRspBuffer2);
+                returnvalue = QLIB_EFS2_SyncWithWait(this.phoneHandle, ref pRspBuffer1[0], sync_timeout, ref pRspBuffer2);
 
                 // A status of 0x02 returns false without raising a message, and it is checked
                 // before the call's own return value.
@@ -1753,11 +1772,10 @@ namespace evtaTix.QMSL_NET
                     return false;
                 }
 
-                // The array is sized to the full response length while copying starts at
-                // dataIndex. For example, with a 133-byte response, bytes 3 to 132 (the 128 data
-                // bytes and both status bytes) are copied and the last 3 array slots stay zero.
-                nvItemData = new byte[respBuffSize];
-                for (int i = dataIndex; i < respBuffSize; i++)
+                // Only the 128-byte data field is copied: bytes 3 to 130 of the response, without
+                // the status bytes after it.
+                nvItemData = new byte[128];
+                for (int i = dataIndex; i < dataIndex + 128; i++)
                 {
                     nvItemData[i-dataIndex] = respBuff[i];
                 }
@@ -1850,8 +1868,8 @@ namespace evtaTix.QMSL_NET
                     return false;
                 }
 
-                nvItemData = new byte[respBuffSize];
-                for (int i = dataIndex; i < respBuffSize; i++)
+                nvItemData = new byte[128];
+                for (int i = dataIndex; i < dataIndex + 128; i++)
                 {
                     nvItemData[i- dataIndex] = respBuff[i];
                 }

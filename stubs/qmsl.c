@@ -332,7 +332,7 @@ unsigned char QLIB_EFS2_SyncWithWait(void *h, const unsigned char *path, uint32_
     (void)timeout;
     if (!answering(h))
         return 0;
-    *status = *path == '/' ? 0 : 2;
+    *status = strcmp((const char *)path, "/") ? 2 : 0;
     return 1;
 }
 

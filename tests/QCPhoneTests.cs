@@ -65,8 +65,10 @@ public class QCPhoneTests : IDisposable
     public void PortListHoldsAnsweringPortsLessIgnoredUpToTheCount()
     {
         ushort[] ports = new ushort[3];
-        Assert.True(Phone().GetAvailablePhonesPortList(2, ports, 1, new ushort[] { 1 }));
+        ushort count = 2;
+        Assert.True(Phone().GetAvailablePhonesPortList(ref count, ports, 1, new ushort[] { 1 }));
         Assert.Equal(new ushort[] { 2, 3, 0 }, ports);
+        Assert.Equal(2, count);
     }
 
     [Fact]
@@ -180,6 +182,8 @@ public class QCPhoneTests : IDisposable
         Assert.Equal(new byte[] { 0x13, 0x99, 0x01 }, Head(response, size));
         size = 10;
         Assert.False(phone.SendSync(3, new byte[] { 0x26, 10, 0 }, ref size, response));
+        size = 0;
+        Assert.False(phone.SendSync(4, new byte[] { 0x99, 1, 2, 3 }, ref size, new byte[4]));
         Assert.Contains("Send sync failed.", messages);
     }
 
@@ -199,7 +203,7 @@ public class QCPhoneTests : IDisposable
         byte[] read = null;
         Assert.True(phone.NVWriteItem(550, new byte[] { 0x08, 0x1A, 0x32 }));
         Assert.True(phone.NVReadItem(550, ref read));
-        Assert.Equal(new byte[] { 0x08, 0x1A, 0x32, 0 }, Head(read, 4));
+        Assert.Equal(new byte[] { 0x08, 0x1A, 0x32 }.Concat(new byte[125]), read);
     }
 
     [Fact]
@@ -228,7 +232,7 @@ public class QCPhoneTests : IDisposable
         Assert.True(phone.NVWriteItemEx(550, 0, new byte[] { 1, 2 }));
         Assert.True(phone.NVWriteItemEx(550, 1, new byte[] { 3, 4 }));
         Assert.True(phone.NVReadItemEx(550, 1, ref read));
-        Assert.Equal(new byte[] { 3, 4, 0 }, Head(read, 3));
+        Assert.Equal(new byte[] { 3, 4 }.Concat(new byte[126]), read);
         Assert.True(phone.NVReadItem(550, ref read));
         Assert.Equal(new byte[] { 1, 2, 0 }, Head(read, 3));
     }
@@ -281,6 +285,11 @@ public class QCPhoneTests : IDisposable
 
         Assert.False(phone.NVBackupToFile(folder + "/missing.xml", folder + "/nv2.bin", folder));
         Assert.Contains("Load NV Filter failed.", messages);
+        byte[] backup = File.ReadAllBytes(folder + "/nv.bin");
+        File.WriteAllBytes(folder + "/cut.bin", Head(backup, backup.Length - 1));
+        Assert.False(phone.NVRestoreFromFile(folder + "/cut.bin", folder));
+        Assert.False(phone.NVRestoreFromFile(folder + "/missing.bin", folder));
+        Assert.False(File.Exists(folder + "/missing.bin"));
     }
 
     [Fact]
