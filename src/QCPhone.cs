@@ -2171,12 +2171,12 @@ namespace evtaTix.QMSL_NET
                     byte[] nvData00 = new byte[512];
                     if (this.NVReadItemEx(nvId, 0, ref nvData00))
                     {
-                        this.nvBackupTable.Add((ushort)60550, nvData00);
+                        this.nvBackupTable.Add(NV_IMEI_1_INDEX, nvData00);
                     }
 
                     if (this.NVReadItemEx(nvId, 1, ref nvData00))
                     {
-                        this.nvBackupTable.Add((ushort)60551, nvData00);
+                        this.nvBackupTable.Add(NV_IMEI_2_INDEX, nvData00);
                     }
                 }
 
