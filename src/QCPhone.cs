@@ -1644,22 +1644,20 @@ namespace evtaTix.QMSL_NET
 
         public bool EFS_SyncWithWait(int SyncTimeout)
         {
-            uint sync_timeout = (uint)SyncTimeout;
             // The path "/" and the zero that ends it.
-            byte[] pRspBuffer1 = new byte[2];
-            byte pRspBuffer2 = 0;
-            pRspBuffer1[0] = (byte)0x2F;
-            pRspBuffer2 = 0x04;
+            byte[] filePath = new byte[2];
+            filePath[0] = 0x2F;
+            byte status = 0x04;
 
             UInt16 returnvalue = 0;
 
             try
             {
-                returnvalue = QLIB_EFS2_SyncWithWait(this.phoneHandle, ref pRspBuffer1[0], sync_timeout, ref pRspBuffer2);
+                returnvalue = QLIB_EFS2_SyncWithWait(this.phoneHandle, ref filePath[0], (uint)SyncTimeout, ref status);
 
                 // A status of 0x02 returns false without raising a message, and it is checked
                 // before the call's own return value.
-                if (pRspBuffer2 == 0x02)
+                if (status == 0x02)
                 {
                     // this implies file element not found.
                     return false;
@@ -1673,7 +1671,7 @@ namespace evtaTix.QMSL_NET
 
                 // Only statuses 0x00 and 0x05 count as success. Any other status raises "NV status
                 // error".
-                switch (pRspBuffer2)
+                switch (status)
                 {
                     case 0x00:
                     case 0x05:
