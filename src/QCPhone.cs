@@ -230,9 +230,8 @@ namespace evtaTix.QMSL_NET
                 this.OnQCPhoneOperation(new QCPhoneOperationEventArgs(ee.Message));
             }
 
-            // The char literal converts to the byte value 1, so only an exact 1 counts as FTM. Any
-            // other nonzero value is reported as not-FTM.
-            if (mode[0] == '\x0001')
+            // Only an exact 1 counts as FTM. Any other nonzero value is reported as not-FTM.
+            if (mode[0] == 1)
             {
                 bResult = true;
             }
