@@ -1194,13 +1194,13 @@ namespace evtaTix.QMSL_NET
         /// <summary>
         /// Load NV items from source
         /// </summary>
-        private bool LoadNVsFromSource(string nvSrouceFile)
+        private bool LoadNVsFromSource(string nvSourceFile)
         {
             string strMsg;
 
-            if (!File.Exists(nvSrouceFile))
+            if (!File.Exists(nvSourceFile))
             {
-                strMsg = string.Format("File not exists: {0}", nvSrouceFile);
+                strMsg = string.Format("File not exists: {0}", nvSourceFile);
                 this.OnNVOperation(new NVOperationEventArgs(strMsg));
                 return false;
             }
@@ -1214,7 +1214,7 @@ namespace evtaTix.QMSL_NET
 
             try
             {
-                byte result = QLIB_NV_LoadNVsFromSource(this.phoneHandle, nvSrouceFile, ref nvLoadedNumber, ref resultCode);
+                byte result = QLIB_NV_LoadNVsFromSource(this.phoneHandle, nvSourceFile, ref nvLoadedNumber, ref resultCode);
                 if (result == 0)
                 {
                     QMSL_NV_RESULT_CODE err = (QMSL_NV_RESULT_CODE)resultCode;
@@ -1272,14 +1272,14 @@ namespace evtaTix.QMSL_NET
 
 
         /// <summary>
-        /// load NV Fileter xml
+        /// load NV filter xml
         /// </summary>
-        private List<ushort> LoadNVFilter(string nvFileterPath)
+        private List<ushort> LoadNVFilter(string nvFilterPath)
         {
             string strMsg;
-            if (!File.Exists(nvFileterPath))
+            if (!File.Exists(nvFilterPath))
             {
-                strMsg = string.Format("{0} not exists.", nvFileterPath);
+                strMsg = string.Format("{0} not exists.", nvFilterPath);
                 this.OnNVOperation(new NVOperationEventArgs(strMsg));
                 return null;
             }
@@ -1287,7 +1287,7 @@ namespace evtaTix.QMSL_NET
             XmlDocument doc = new XmlDocument();
             try
             {
-                doc.Load(nvFileterPath);
+                doc.Load(nvFilterPath);
             }
             catch (Exception ee)
             {
@@ -1566,7 +1566,7 @@ namespace evtaTix.QMSL_NET
                 return false;
             }
 
-            ////Step1:Load NV definintion file
+            ////Step1:Load NV definition file
             Thread.Sleep(100);
             if (false == this.LoadNVDataTypeDictinary(nvDefPath))
             {
@@ -1622,10 +1622,10 @@ namespace evtaTix.QMSL_NET
         {
             // Pre-set to 4, so the failure message reports 4 when the library leaves the result
             // untouched.
-            UInt16 resutl = 4;
+            UInt16 spcResult = 4;
             byte bOK = 0;
 
-            bOK = QLIB_DIAG_SPC_F(this.phoneHandle, spcBytes, ref resutl);
+            bOK = QLIB_DIAG_SPC_F(this.phoneHandle, spcBytes, ref spcResult);
             if (bOK == 1)
             {
                 this.msg = string.Format("Send SPC:{0} OK", Encoding.Default.GetString(spcBytes));
@@ -1634,7 +1634,7 @@ namespace evtaTix.QMSL_NET
             }
             else
             {
-               this.msg=string.Format("Failed to set SPC.  Error Code = {0}", resutl.ToString());
+               this.msg=string.Format("Failed to set SPC.  Error Code = {0}", spcResult.ToString());
                this.OnNVOperation(new NVOperationEventArgs(this.msg));
                 return false;
             }
