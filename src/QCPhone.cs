@@ -760,11 +760,9 @@ namespace evtaTix.QMSL_NET
             {
                 if (File.Exists(sQcnFile))
                 {
-                    FileInfo myFile = new FileInfo(sQcnFile);
-                    long fileLenth = myFile.Length;
                     // A backup smaller than 100000 bytes counts as a failure even when the library
                     // reported success, so a truncated or empty file is never accepted.
-                    if (fileLenth < 100000)
+                    if (new FileInfo(sQcnFile).Length < 100000)
                     {
                         return false;
                     }
@@ -890,9 +888,7 @@ namespace evtaTix.QMSL_NET
             {
                 if (File.Exists(sEFSFile))
                 {
-                    FileInfo myFile = new FileInfo(sEFSFile);
-                    long fileLenth = myFile.Length;
-                    if (fileLenth < 100000)
+                    if (new FileInfo(sEFSFile).Length < 100000)
                     {
                         return false;
                     }
@@ -2221,9 +2217,8 @@ namespace evtaTix.QMSL_NET
             }
 
             ////Send SPC
-            byte[] SPC = Encoding.Default.GetBytes("000000");
             // As in backup, the security-code result is ignored.
-            this.SendSPC(SPC);
+            this.SendSPC(Encoding.Default.GetBytes("000000"));
 
 
 
